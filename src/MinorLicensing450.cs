@@ -54,6 +54,14 @@ namespace Torlalor.ToolLicensing.Tll
 			FullTrusted = 7,
 			BrokenUnknown = 255
 		};
+		public ToolLicensingLibrary()
+		{
+			_count++;
+		}
+		~ToolLicensingLibrary()
+		{
+			this.Dispose(false);
+		}
 		private void Dispose()
 		{
 			// The count is shared by all instances, and the native library is unloaded only when
