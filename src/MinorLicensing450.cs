@@ -69,7 +69,7 @@ namespace Torlalor.ToolLicensing.Tll
 			// it negative.
 			if (--_count <= 0)
 			{
-				Module1.tllUnload();
+				NativeMethods.tllUnload();
 				_count = 0;
 			}
 		}
@@ -78,18 +78,18 @@ namespace Torlalor.ToolLicensing.Tll
 			switch (type)
 			{
 				case 1:
-					return new string(Module1.tllGetUniqueMachineNumber(MachineNumberKind.Type1));
+					return new string(NativeMethods.tllGetUniqueMachineNumber(MachineNumberKind.Type1));
 				case 2:
-					return new string(Module1.tllGetUniqueMachineNumber(MachineNumberKind.Type2));
+					return new string(NativeMethods.tllGetUniqueMachineNumber(MachineNumberKind.Type2));
 				case 3:
-					return new string(Module1.tllGetUniqueMachineNumber(MachineNumberKind.Type3));
+					return new string(NativeMethods.tllGetUniqueMachineNumber(MachineNumberKind.Type3));
 				default:
 					return null;
 			}
 		}
 		public unsafe Error GetLastError()
 		{
-			NativeErrorInfo* ptr = Module1.tllGetLastError();
+			NativeErrorInfo* ptr = NativeMethods.tllGetLastError();
 			// A null pointer means the library reports no last error; callers then get null rather
 			// than an Error.
 			if (IntPtr.Zero != (IntPtr)((void*)ptr))
@@ -103,17 +103,17 @@ namespace Torlalor.ToolLicensing.Tll
 		}
 		public unsafe string GetLastErrorString()
 		{
-			return new string(Module1.tllGetLastErrorString());
+			return new string(NativeMethods.tllGetLastErrorString());
 		}
 		public unsafe string GetLastErrorDescription()
 		{
-			NativeErrorInfo* lastError = Module1.tllGetLastError();
+			NativeErrorInfo* lastError = NativeMethods.tllGetLastError();
 			string text = null;
 			// Without a current error record there is no description, so null is returned instead
 			// of calling the library.
 			if (IntPtr.Zero != (IntPtr)((void*)lastError))
 			{
-				text = new string(Module1.tllGetErrorDescription(lastError));
+				text = new string(NativeMethods.tllGetErrorDescription(lastError));
 			}
 			return text;
 		}
@@ -165,7 +165,7 @@ namespace NativeInterop
 					while (*(sbyte*)ptr2 != 0);
 				}
 				int byteLens = (int)(ptr2 - ptr);
-				Module1.cu(buffer, ptr, (uint)byteLens);
+				NativeMethods.AssignToBuffer(buffer, ptr, (uint)byteLens);
 				IntPtr ptr3 = new IntPtr((void*)ptr);
 				// The temporary ANSI copy is freed after the native buffer copy returns, so the
 				// buffer must not keep this pointer.

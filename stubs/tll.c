@@ -1,5 +1,5 @@
 /* Stand-in for the maker's native tool licensing library (libtll.so), which can't be had here.
-   It exports the five calls that src/Module1.cs declares and reads this machine's real numbers:
+   It exports the five calls that src/NativeMethods.cs declares and reads this machine's real numbers:
    type 1 /etc/machine-id, type 2 the address of the first network interface other than lo,
    in name order, type 3 the host name. */
 #include <dirent.h>

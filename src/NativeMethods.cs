@@ -24,16 +24,16 @@ namespace NativeInterop
 			public uint Length;
 		}
 	}
-	internal static unsafe class Module1
+	internal static unsafe class NativeMethods
 	{
-		static Module1()
+		static NativeMethods()
 		{
 			// .NET runs no finalizers at process exit, so the native library is unloaded here too.
-			SynchronizedHandlerStack.Instance.RegisterHandler(Module1.OnExit);
+			SynchronizedHandlerStack.Instance.RegisterHandler(NativeMethods.OnExit);
 		}
 		private static void OnExit(object sender, EventArgs e)
 		{
-			Module1.tllUnload();
+			NativeMethods.tllUnload();
 		}
 		[DllImport("tll")]
 		internal static extern void tllUnload();
@@ -45,7 +45,7 @@ namespace NativeInterop
 		internal static extern sbyte* tllGetLastErrorString();
 		[DllImport("tll")]
 		internal static extern sbyte* tllGetErrorDescription(NativeErrorInfo* error);
-		internal static void cu(std.NativeStringBuffer* buffer, sbyte* value, uint length)
+		internal static void AssignToBuffer(std.NativeStringBuffer* buffer, sbyte* value, uint length)
 		{
 			// The buffer gets its own zero-terminated copy; the caller frees value afterwards.
 			byte* data = (byte*)((void*)Marshal.AllocHGlobal((int)length + 1));
