@@ -89,15 +89,14 @@ namespace Torlalor.ToolLicensing.Tll
 		}
 		public unsafe Error GetLastError()
 		{
-			NativeErrorInfo* ptr = NativeMethods.tllGetLastError();
+			NativeErrorInfo* lastError = NativeMethods.tllGetLastError();
 			// A null pointer means the library reports no last error; callers then get null rather
 			// than an Error.
-			if (IntPtr.Zero != (IntPtr)((void*)ptr))
+			if (lastError != null)
 			{
-				// The native record is read as three consecutive 32-bit integers in the order
-				// major, minor, system, and each is reinterpreted as unsigned.
-				Error error = new Error((uint)((int*)ptr)[0], (uint)((int*)ptr)[1], (uint)((int*)ptr)[2]);
-				return error;
+				// The native record holds major, minor and system as 32-bit integers, and each is
+				// reinterpreted as unsigned.
+				return new Error((uint)lastError->Major, (uint)lastError->Minor, (uint)lastError->System);
 			}
 			return null;
 		}
@@ -111,7 +110,7 @@ namespace Torlalor.ToolLicensing.Tll
 			string text = null;
 			// Without a current error record there is no description, so null is returned instead
 			// of calling the library.
-			if (IntPtr.Zero != (IntPtr)((void*)lastError))
+			if (lastError != null)
 			{
 				text = new string(NativeMethods.tllGetErrorDescription(lastError));
 			}
@@ -136,8 +135,7 @@ namespace NativeInterop
 		[return: MarshalAs(UnmanagedType.I1)]
 		internal static bool IsNonZero(uint value)
 		{
-			bool flag = true;
-			return 0u != value && flag;
+			return 0u != value;
 		}
 		[return: MarshalAs(UnmanagedType.I1)]
 		internal unsafe static bool CopyToNativeBuffer(string value, std.NativeStringBuffer* buffer)
@@ -145,31 +143,25 @@ namespace NativeInterop
 			bool result;
 			// A null string copies nothing and reports false; an empty string still copies and
 			// reports true.
-			if ((string)null == value)
+			if (value == null)
 			{
 				result = false;
 			}
 			else
 			{
-				IntPtr intPtr = Marshal.StringToHGlobalAnsi(value);
-				sbyte* ptr = (sbyte*)((void*)intPtr);
-				sbyte* ptr2 = ptr;
+				IntPtr ansi = Marshal.StringToHGlobalAnsi(value);
+				sbyte* start = (sbyte*)ansi;
+				sbyte* end = start;
 				// Walks to the terminating zero byte to get the ANSI byte length without the
 				// terminator; an empty string gives length zero.
-				if (*(sbyte*)ptr2 != 0)
+				while (*end != 0)
 				{
-					do
-					{
-						ptr2++;
-					}
-					while (*(sbyte*)ptr2 != 0);
+					end++;
 				}
-				int byteLens = (int)(ptr2 - ptr);
-				NativeMethods.AssignToBuffer(buffer, ptr, (uint)byteLens);
-				IntPtr ptr3 = new IntPtr((void*)ptr);
+				NativeMethods.AssignToBuffer(buffer, start, (uint)(end - start));
 				// The temporary ANSI copy is freed after the native buffer copy returns, so the
 				// buffer must not keep this pointer.
-				Marshal.FreeHGlobal(ptr3);
+				Marshal.FreeHGlobal(ansi);
 				result = true;
 			}
 			return result;

@@ -48,7 +48,7 @@ namespace NativeInterop
 		internal static void AssignToBuffer(std.NativeStringBuffer* buffer, sbyte* value, uint length)
 		{
 			// The buffer gets its own zero-terminated copy; the caller frees value afterwards.
-			byte* data = (byte*)((void*)Marshal.AllocHGlobal((int)length + 1));
+			byte* data = (byte*)Marshal.AllocHGlobal((int)length + 1);
 			Buffer.MemoryCopy(value, data, length, length);
 			data[length] = 0;
 			if (buffer->Data != null)
